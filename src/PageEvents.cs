@@ -1,0 +1,32 @@
+using System;
+using iTextSharp.text.pdf;
+using iTextSharp.text;
+
+namespace PDFWriter
+{
+	/// <summary>
+	/// Page event handler shared with renderers so they can read where the last paragraph ended.
+	/// </summary>
+	public class PageEvents : PdfPageEventHelper {
+		private float _pagePosition;
+		public float PagePosition { get { return _pagePosition; } }
+		public override void OnSectionEnd(PdfWriter writer, Document document, float position)
+		{
+			base.OnSectionEnd (writer, document, position);
+		}
+		
+		public override void OnParagraphEnd(PdfWriter writer, Document document, float paragraphPosition)
+		{
+			// PagePosition is the distance from the last paragraph's end down to the bottom
+			// margin, which is the space left on the page; the cast assumes iTextSharp hands a
+			// PdfDocument here.
+			_pagePosition = paragraphPosition - ((PdfDocument)document).IndentBottom;
+			base.OnParagraphEnd (writer, document, paragraphPosition);
+		}
+
+		public override void OnGenericTag(PdfWriter writer, Document document, Rectangle rect, String text) {
+			base.OnGenericTag (writer, document, rect, text);
+		}
+		
+	}
+}
