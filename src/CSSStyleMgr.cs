@@ -235,7 +235,7 @@ namespace PDFWriter
 			int fontStyle				= -1;
 			int textFormat				= -1;
 			string fontSize				= string.Empty;
-			iTextSharp.text.Color fontColor			= null;
+			iTextSharp.text.BaseColor fontColor			= null;
 
 			// Sources apply from least to most specific: element, class, element.class, parent
 			// selector, parent selector with class, then inline. A later source overrides only the
@@ -304,7 +304,7 @@ namespace PDFWriter
 			int outWeight	= (fontWeight == -1 ? -1 : fontWeight);
 			int outStyle	= (fontStyle == -1 ? -1 : fontStyle);
 			string outProperty	= (fontSize.Length == 0 ? parentFont.Size.ToString() : fontSize);
-			iTextSharp.text.Color outColor	= (fontColor== null ? parentFont.Color : fontColor);
+			iTextSharp.text.BaseColor outColor	= (fontColor== null ? parentFont.Color : fontColor);
 
 			// Weight and style are iTextSharp bit flags (BOLD 1, ITALIC 2). Setting only one keeps
 			// the parent's other bit. For example, parent BOLD|ITALIC (3) with only font-weight
@@ -373,13 +373,13 @@ namespace PDFWriter
 				int fontWeight			= (classStyle.CSSValue("font-weight")  == null ? -1 : (int)classStyle.CSSValue("font-weight")); 
 				int fontStyle			= (classStyle.CSSValue("font-style")  == null ?  -1 : (int)classStyle.CSSValue("font-style")); 
 				string fontSize			= (classStyle.CSSValue("font-size")  == null ? parentFont.Size.ToString() : (string)classStyle.CSSValue("font-size"));
-				iTextSharp.text.Color fontColor			= (classStyle.CSSValue("color")  == null ? parentFont.Color : GetColorValue((string)classStyle.CSSValue("color")));
+				iTextSharp.text.BaseColor fontColor			= (classStyle.CSSValue("color")  == null ? parentFont.Color : GetColorValue((string)classStyle.CSSValue("color")));
 
 				string outFont	= fontFamily;
 				int outWeight	= fontWeight;
 				int outStyle	= fontStyle;
 				string outProperty	= fontSize;
-				iTextSharp.text.Color outColor	= fontColor;
+				iTextSharp.text.BaseColor outColor	= fontColor;
 
 				if (outWeight == -1 && outStyle == -1)
 				{
@@ -472,7 +472,7 @@ namespace PDFWriter
 				}
 
 				// Colour falls back to the parent font's colour when the rule sets none.
-				iTextSharp.text.Color outColor	= (elementStyle.CSSValue("color")  == null ? parentFont.Color : GetColorValue((string)elementStyle.CSSValue("color")));
+				iTextSharp.text.BaseColor outColor	= (elementStyle.CSSValue("color")  == null ? parentFont.Color : GetColorValue((string)elementStyle.CSSValue("color")));
 
 				return FontFactory.GetFont(outFont, (float)outSize, outStyle, outColor);
 			}
@@ -540,7 +540,7 @@ namespace PDFWriter
 		/// style tag.  Will convert hex codes to the corresponding color, or match a 
 		/// system color name.  If the conversion is not successful, it is set to black
 		/// </summary>
-		public static iTextSharp.text.Color GetColorValue(string colorVal)
+		public static iTextSharp.text.BaseColor GetColorValue(string colorVal)
 		{
 			System.Drawing.Color returnColor	= System.Drawing.Color.FromName("black");
 			try 
@@ -583,7 +583,7 @@ namespace PDFWriter
 			{
 					returnColor	= System.Drawing.Color.FromName("black");
 			}
-			return new iTextSharp.text.Color(returnColor);
+			return new iTextSharp.text.BaseColor(returnColor);
 		}
 		#endregion
 	}

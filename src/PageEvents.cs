@@ -18,9 +18,8 @@ namespace PDFWriter
 		public override void OnParagraphEnd(PdfWriter writer, Document document, float paragraphPosition)
 		{
 			// PagePosition is the distance from the last paragraph's end down to the bottom
-			// margin, which is the space left on the page; the cast assumes iTextSharp hands a
-			// PdfDocument here.
-			_pagePosition = paragraphPosition - ((PdfDocument)document).IndentBottom;
+			// margin, which is the space left on the page.
+			_pagePosition = paragraphPosition - document.Bottom;
 			base.OnParagraphEnd (writer, document, paragraphPosition);
 		}
 

@@ -16,10 +16,10 @@ namespace PDFWriter
 		private static string _sourcePath;
 		private static string _PDFCategorization;
 
-		[DllImport(".\\TidyCHM.DLL", SetLastError=true)] 
+		[DllImport("TidyCHM", SetLastError=true)] 
 		private static extern bool TidyFile(string szInputFile, string szOuputFile);
 
-		[DllImport(".\\TidyCHM.DLL", SetLastError=true)] 
+		[DllImport("TidyCHM", SetLastError=true)] 
 		private static extern bool LastErrorText(ref string szError, long length);
 
 		/// <summary>
@@ -34,14 +34,14 @@ namespace PDFWriter
 			string contentsFileName = args[0];
 			string pdfFile = args[1];
 			string pagesize = (args.Length > 2 ? args[2] : "");
-			Rectangle page = PageSize.LETTER;
+			Rectangle page = PageSize.Letter;
 
 			switch (pagesize.ToLower()) {
 				case "a4":
 					page = PageSize.A4;
 					break;
 				case "legal":
-					page = PageSize.LEGAL;
+					page = PageSize.Legal;
 					break;
 			}
 			Document document = new Document(page);
@@ -262,14 +262,14 @@ namespace PDFWriter
 				PdfDestination pdfDest = new PdfDestination(PdfDestination.FIT);
 				string innerText = (page.Attributes["DisplayText"] == null ? page.Attributes["name"].Value : page.Attributes["DisplayText"].Value);
 				insertedToc = new PdfOutline(currentToc, pdfDest, innerText, false);
-				writer.DirectContent.AddOutline(insertedToc);
+				writer.DirectContent.AddOutline(insertedToc, Renderer.CleanDestination(fileName));
 				// Only append TOC contents if this is part of a legit child node and not the header of family declarations.
 				if (currentToc.Parent != null) {
 					// A parent bookmark made without a destination, such as the categorization
 					// group, takes this page as its destination.
-					PdfDestination whichDest = ((PdfOutline)currentToc.Parent.Kids[currentToc.Parent.Kids.Count - 1]).PdfDestination;
-					if (whichDest == null) {
-						((PdfOutline)currentToc.Parent.Kids[currentToc.Parent.Kids.Count - 1]).PdfDestination = pdfDest;
+					PdfOutline whichOutline = (PdfOutline)currentToc.Parent.Kids[currentToc.Parent.Kids.Count - 1];
+					if (whichOutline.PdfDestination == null && whichOutline.Get(PdfName.Dest) == null) {
+						whichOutline.Put(PdfName.Dest, pdfDest);
 					}
 					
 				}

@@ -403,7 +403,7 @@ namespace PDFWriter
 
                     case "hr":
                     effectiveFont.Size = 1.0f;
-                    Color hrColor;
+                    BaseColor hrColor;
                     object effectiveColor = effectiveStyle.CSSValue("color");
                     if (effectiveColor != null) {
                         hrColor = CSSStyleMgr.GetColorValue(effectiveColor.ToString());
@@ -464,7 +464,7 @@ namespace PDFWriter
                         if (src.StartsWith("http")) {
                             img = iTextSharp.text.Image.GetInstance(new System.Uri(src));
                         } else {
-                            img = iTextSharp.text.Image.GetInstance(src);
+                            img = iTextSharp.text.Image.GetInstance(System.IO.Path.GetFullPath(src));
                         }
 
                         float imgWidthFactor  = 0.0f;

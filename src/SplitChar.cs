@@ -18,7 +18,7 @@ namespace PDFWriter
 			if (ck == null) 
 				c = cc[current];
 			else 
-				c = ck[Math.Min(current, ck.Length - 1)].GetUnicodeEquivalent(cc[current]);
+				c = (char)ck[Math.Min(current, ck.Length - 1)].GetUnicodeEquivalent(cc[current]);
 
 			if (Char.IsPunctuation(c)) 
 				return true;
