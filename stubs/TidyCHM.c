@@ -1,0 +1,71 @@
+/*
+ * Stand-in for TidyCHM.DLL, the native Windows Tidy library that PdfCompiler imports and that
+ * can't be had here. It exports the same two functions on Debian's libtidy, and the project's
+ * build compiles it into libTidyCHM.so beside the program.
+ */
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <tidy/tidy.h>
+#include <tidy/tidybuffio.h>
+
+/* Tidy's warnings and errors of the last TidyFile call. */
+static TidyBuffer errors;
+
+/*
+ * Parses and repairs the HTML page input and writes it to output as well-formed XML with no
+ * DOCTYPE, numeric entities, CRLF line ends and no wrapping. Returns 1 on success, 0 when the
+ * page can't be read or written; output is then removed so no earlier page is read in its place.
+ */
+int TidyFile(const char *input, const char *output)
+{
+	TidyDoc doc = tidyCreate();
+	int rc;
+
+	if (errors.allocator == NULL) {
+		tidyBufInit(&errors);
+	} else {
+		tidyBufClear(&errors);
+	}
+	tidySetErrorBuffer(doc, &errors);
+	tidyOptSetBool(doc, TidyXmlOut, yes);
+	tidyOptSetBool(doc, TidyNumEntities, yes);
+	tidyOptSetBool(doc, TidyForceOutput, yes);
+	tidyOptSetBool(doc, TidyShowInfo, no);
+	tidyOptSetInt(doc, TidyWrapLen, 0);
+	tidyOptSetInt(doc, TidyNewline, TidyCRLF);
+	tidyOptSetValue(doc, TidyDoctype, "omit");
+
+	rc = tidyParseFile(doc, input);
+	if (rc >= 0) {
+		rc = tidyCleanAndRepair(doc);
+	}
+	if (rc >= 0) {
+		rc = tidySaveFile(doc, output);
+	}
+	if (rc < 0) {
+		remove(output);
+	}
+	tidyRelease(doc);
+	return rc >= 0;
+}
+
+/*
+ * Hands back in *text at most length characters of the last call's warnings and errors, empty
+ * when there were none, in a string allocated with malloc for the caller to free.
+ */
+int LastErrorText(char **text, long length)
+{
+	size_t n = (errors.size < (size_t)length ? errors.size : (size_t)length);
+	char *copy = malloc(n + 1);
+
+	if (copy == NULL) {
+		return 0;
+	}
+	if (n > 0) {
+		memcpy(copy, errors.bp, n);
+	}
+	copy[n] = '\0';
+	*text = copy;
+	return 1;
+}
