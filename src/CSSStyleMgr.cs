@@ -421,8 +421,7 @@ namespace PDFWriter
 		}
 
 		/// <summary>
-		/// Like GetClassFont, but for element rules. Here the parent style bits are masked without
-		/// checking for -1.
+		/// Like GetClassFont, but for element rules.
 		/// </summary>
 		public static Font GetElementFont(string elementName, Font parentFont)
 		{
@@ -446,11 +445,11 @@ namespace PDFWriter
 				}
 				else if (outWeight != -1 && outStyle == -1)
 				{
-					outStyle	= outWeight + (parentFont.Style & (int)Font.ITALIC);
+					outStyle	= outWeight + (parentFont.Style == -1 ? 0 : (parentFont.Style & (int)Font.ITALIC));
 				}
 				else if (outWeight == -1 && outStyle != -1)
 				{
-					outStyle	+= (parentFont.Style  & (int)Font.BOLD);
+					outStyle	+= (parentFont.Style == -1 ? 0 : (parentFont.Style & (int)Font.BOLD));
 				}
 				else if (outWeight != -1 && outStyle != -1)
 				{

@@ -66,7 +66,7 @@ namespace PDFWriter
 
         public bool ContainsTable {
             get {
-                 for (int i = 0; i < _para.Count;  i++) {
+                 for (int i = 0; _para != null && i < _para.Count;  i++) {
                      if (_para[i].GetType() == typeof(PdfPTable)) {
                         return true;
                      }
@@ -77,7 +77,7 @@ namespace PDFWriter
 
         public bool ContainsList {
             get {
-                for (int i = 0; i < _para.Count; i++) {
+                for (int i = 0; _para != null && i < _para.Count; i++) {
                     if (_para[i].GetType() == typeof(iTextSharp.text.List)) {
                         return true;
                     }
@@ -547,7 +547,7 @@ namespace PDFWriter
                             effectiveFont.Size = 6;
                             break;
                             case "-1": case "small":
-                            effectiveFont.Size = 18;
+                            effectiveFont.Size = 9;
                             break;
                             case "0": case "medium":
                             effectiveFont.Size = 12;
