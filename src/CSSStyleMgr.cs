@@ -42,9 +42,9 @@ namespace PDFWriter
 			// list and ends with that block's closing brace.
 			string[] mediaSections = mediaExpression.Split(cssContents);
 
+			bool printExceptionLayer = false;
 			foreach (string mediaSection in mediaSections)
 			{
-				bool printExceptionLayer = false;
 				// A section without "{", or one starting with "{", holds no rule and is skipped.
 				int testPos = mediaSection.IndexOf("{");
 				if (testPos > 0) 
