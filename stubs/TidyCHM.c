@@ -14,12 +14,14 @@ static TidyBuffer errors;
 
 /*
  * Parses and repairs the HTML page input and writes it to output as well-formed XML with no
- * DOCTYPE, numeric entities, CRLF line ends and no wrapping. Returns 1 on success, 0 when the
- * page can't be read or written; output is then removed so no earlier page is read in its place.
+ * DOCTYPE or XHTML namespace, numeric entities, CRLF line ends and no wrapping. Returns 1 on
+ * success, 0 when the page can't be read or written; output is then removed so no earlier page
+ * is read in its place.
  */
 int TidyFile(const char *input, const char *output)
 {
 	TidyDoc doc = tidyCreate();
+	TidyAttr xmlns;
 	int rc;
 
 	if (errors.allocator == NULL) {
@@ -41,6 +43,11 @@ int TidyFile(const char *input, const char *output)
 		rc = tidyCleanAndRepair(doc);
 	}
 	if (rc >= 0) {
+		/* An XHTML page's namespace would hide its elements from the program's plain XPath. */
+		xmlns = tidyAttrGetById(tidyGetHtml(doc), TidyAttr_XMLNS);
+		if (xmlns != NULL) {
+			tidyAttrDiscard(doc, tidyGetHtml(doc), xmlns);
+		}
 		rc = tidySaveFile(doc, output);
 	}
 	if (rc < 0) {
