@@ -71,7 +71,7 @@ namespace PDFWriter.Tests
 			return font.GetCalculatedBaseFont(false).PostscriptFontName + (font.IsUnderlined() ? " underlined" : "");
 		}
 
-		private static string Rgb(BaseColor color) {
+		internal static string Rgb(BaseColor color) {
 			return color.R + " " + color.G + " " + color.B;
 		}
 
@@ -137,6 +137,15 @@ namespace PDFWriter.Tests
 			Assert.Equal("0 0 0", Rgb(CSSStyleMgr.GetColorValue("nosuchcolour")));
 			Assert.Equal("0 0 0", Rgb(CSSStyleMgr.GetColorValue("#fff")));
 		}
+	}
+
+	/// <summary>
+	/// The renderers' own rules for font elements and table columns; they read the style tables.
+	/// </summary>
+	[Collection("Style tables")]
+	public class RendererRuleTests
+	{
+		private static readonly Font Base = new Font(Font.HELVETICA, 10, Font.NORMAL);
 
 		[Fact]
 		public void FontElement_SetsSizeAndColourOnTheCodeScale() {
@@ -145,7 +154,7 @@ namespace PDFWriter.Tests
 			Renderer renderer = new Renderer(doc.DocumentElement);
 			renderer.Render(Base, new CSSStyle(null));
 			Assert.Equal("a9 b9 c12 d18 e14", string.Join(" ", renderer.PhraseValue.Chunks.Select(chunk => chunk.Content + chunk.Font.Size)));
-			Assert.Equal("255 0 0", Rgb(renderer.PhraseValue.Chunks[0].Font.Color));
+			Assert.Equal("255 0 0", CSSStyleMgrTests.Rgb(renderer.PhraseValue.Chunks[0].Font.Color));
 		}
 
 		[Fact]
