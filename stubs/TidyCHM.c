@@ -21,6 +21,7 @@ static TidyBuffer errors;
 int TidyFile(const char *input, const char *output)
 {
 	TidyDoc doc = tidyCreate();
+	TidyNode html;
 	TidyAttr xmlns;
 	int rc;
 
@@ -44,9 +45,10 @@ int TidyFile(const char *input, const char *output)
 	}
 	if (rc >= 0) {
 		/* An XHTML page's namespace would hide its elements from the program's plain XPath. */
-		xmlns = tidyAttrGetById(tidyGetHtml(doc), TidyAttr_XMLNS);
+		html = tidyGetHtml(doc);
+		xmlns = tidyAttrGetById(html, TidyAttr_XMLNS);
 		if (xmlns != NULL) {
-			tidyAttrDiscard(doc, tidyGetHtml(doc), xmlns);
+			tidyAttrDiscard(doc, html, xmlns);
 		}
 		rc = tidySaveFile(doc, output);
 	}
