@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using iTextSharp.text.pdf;
 using iTextSharp.text;
 
@@ -17,9 +18,11 @@ namespace PDFWriter
 		
 		public override void OnParagraphEnd(PdfWriter writer, Document document, float paragraphPosition)
 		{
-			// PagePosition is the distance from the last paragraph's end down to the bottom
-			// margin, which is the space left on the page.
-			_pagePosition = paragraphPosition - document.Bottom;
+			// PagePosition is the distance from the last paragraph's end down to the bottom of the
+			// page's body, the bottom margin plus the footer's band, which is the space left on the
+			// page. The writer hands its PdfDocument here, whose IndentBottom the port keeps
+			// non-public, so it is read by reflection.
+			_pagePosition = paragraphPosition - (float)typeof(PdfDocument).GetProperty("IndentBottom", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(document);
 			base.OnParagraphEnd (writer, document, paragraphPosition);
 		}
 

@@ -129,6 +129,18 @@ namespace PDFWriter.Tests
 			int ends = PageShowing("This page ends here.");
 			Assert.Equal(ends + 1, PageShowing("This text starts a new page."));
 			Assert.Equal(ends + 2, PageShowing("So does this one."));
+
+			// A section header with its table moves to a new page when the room above the footer is too little.
+			string folder = ProgramRun.CopyExample();
+			File.WriteAllText(Path.Combine(folder, "breaks.html"), "<html><body><div id=\"divBanner\">Page breaks</div><div id=\"divContent\">"
+				+ string.Concat(Enumerable.Range(1, 34).Select(line => "<p>Filler " + line + "</p>"))
+				+ "<p class=\"clsSectionHeader\">Section</p>\n<blockquote><table border=\"1\">"
+				+ string.Concat(Enumerable.Range(1, 6).Select(row => "<tr><td>Row " + row + "</td></tr>"))
+				+ "</table></blockquote></div></body></html>");
+			ProgramRun.Run(folder, out _, "contents.xml", "out.pdf");
+			PdfReader reader = new PdfReader(Path.Combine(folder, "out.pdf"));
+			Assert.Contains("(Filler 34)Tj", ProgramRun.PageText(reader, reader.NumberOfPages - 1));
+			Assert.Matches(@"\(Section\)Tj[\s\S]*\(Row 1\)Tj[\s\S]*\(Row 6\)Tj", ProgramRun.PageText(reader, reader.NumberOfPages));
 		}
 
 		[Fact]
