@@ -1,6 +1,7 @@
 namespace PDFWriter
 {
 	using System;
+	using System.Globalization;
 	using System.Text.RegularExpressions;
 	using System.Collections;
 	using iTextSharp.text;
@@ -51,7 +52,8 @@ namespace PDFWriter
 				{
 					Regex excludeMediaMatch	= new Regex("aural|braille|embossed|handheld|projection|tty|tv");
 
-					string mediaType = mediaSection.Substring(0, testPos).ToLower().Trim();
+					// The section before the first "@media" holds plain rules and names no media.
+					string mediaType = (mediaSection == mediaSections[0] ? "" : mediaSection.Substring(0, testPos).ToLower().Trim());
 					bool relevantMediaType = false;
 					// A section counts as long as any one of its comma-separated types is not an
 					// excluded device type. So "print, tv" is kept.
@@ -225,10 +227,12 @@ namespace PDFWriter
 			CSSStyle elementStyle		= (CSSStyle)_elementStyles[(object)elementName];
 			CSSStyle generalStyle		= (CSSStyle)_targetStyles[(object)(elementName + "." + className)];
 			
-			// The key has the form "parent.parentclass element". With empty parent arguments it
-			// becomes ". element", which matches no stored selector.
-			CSSStyle parentStyle			= (CSSStyle)_targetStyles[(object)(parentElement + "." + parentClass + " " + elementName)];
-			CSSStyle parentWithClassStyle	= (CSSStyle)_targetStyles[(object)(parentElement + "." + parentClass + " " + elementName + "." + className)];
+			// The key has the form "parent.parentclass element", or "parent element" without a
+			// parent class. With empty parent arguments it becomes " element", which matches no
+			// stored selector.
+			string parentSelector			= parentElement + (parentClass.Length == 0 ? "" : "." + parentClass);
+			CSSStyle parentStyle			= (CSSStyle)_targetStyles[(object)(parentSelector + " " + elementName)];
+			CSSStyle parentWithClassStyle	= (CSSStyle)_targetStyles[(object)(parentSelector + " " + elementName + "." + className)];
 
 			string fontFamily			= string.Empty;
 			int fontWeight				= -1;
@@ -327,10 +331,10 @@ namespace PDFWriter
 				outStyle	= outWeight + outStyle;
 			}
 
-			// Decoration flags are added on top of the weight and style bits.
+			// Decoration flags are set on top of the weight and style bits.
 			if (textFormat != -1 && outStyle != -1)
 			{
-				outStyle += textFormat;
+				outStyle |= textFormat;
 			}
 			else if (textFormat != -1 && outStyle == -1)
 			{
@@ -345,14 +349,12 @@ namespace PDFWriter
 			if (outProperty.EndsWith("%"))
 			{
 				string test		= outProperty.Substring(0, outProperty.Length - 1);
-				outSize			= (outSize * (Convert.ToInt32(test))) / 100.0f;
+				outSize			= (outSize * (Convert.ToSingle(test, CultureInfo.InvariantCulture))) / 100.0f;
 			}
 			else if (outProperty.EndsWith("pt"))
 			{
 				string test		= outProperty.Substring(0, outProperty.Length - 2);
-				// Only a whole number of points parses here; a value such as "10.5pt" makes
-				// Convert.ToInt32 throw.
-				outSize			= Convert.ToInt32(test);
+				outSize			= Convert.ToSingle(test, CultureInfo.InvariantCulture);
 			}
 
 			return FontFactory.GetFont(outFont, (float)outSize, outStyle, outColor);
@@ -404,12 +406,12 @@ namespace PDFWriter
 				if (outProperty.EndsWith("%"))
 				{
 					string test		= outProperty.Substring(0, outProperty.Length - 1);
-					outSize			= (outSize * (Convert.ToInt32(test))) / 100.0f;
+					outSize			= (outSize * (Convert.ToSingle(test, CultureInfo.InvariantCulture))) / 100.0f;
 				}
 				else if (outProperty.EndsWith("pt"))
 				{
 					string test		= outProperty.Substring(0, outProperty.Length - 2);
-					outSize			= Convert.ToInt32(test);
+					outSize			= Convert.ToSingle(test, CultureInfo.InvariantCulture);
 				}
 				
 				return FontFactory.GetFont(outFont, (float)outSize, outStyle, outColor);
@@ -462,12 +464,12 @@ namespace PDFWriter
 				if (outProperty.EndsWith("%"))
 				{
 					string test		= outProperty.Substring(0, outProperty.Length - 1);
-					outSize			= (outSize * (Convert.ToInt32(test))) / 100.0f;
+					outSize			= (outSize * (Convert.ToSingle(test, CultureInfo.InvariantCulture))) / 100.0f;
 				}
 				else if (outProperty.EndsWith("pt"))
 				{
 					string test		= outProperty.Substring(0, outProperty.Length - 2);
-					outSize			= Convert.ToInt32(test);
+					outSize			= Convert.ToSingle(test, CultureInfo.InvariantCulture);
 				}
 
 				// Colour falls back to the parent font's colour when the rule sets none.
@@ -501,8 +503,8 @@ namespace PDFWriter
 
 		/// <summary>
 		/// Starts from a copy of the parent style so inherited values stay as defaults. Cascade
-		/// order here is class, then element, then element.class, then the parent selectors, then
-		/// inline. This puts class below element, the reverse of GetEffectiveFont.
+		/// order here is element, then class, then element.class, then the parent selectors, then
+		/// inline, as in GetEffectiveFont.
 		/// </summary>
 		public static CSSStyle GetEffectiveStyle(string elementName, string className, CSSStyle parentStyle,
 											string parentElement, string parentClass,
@@ -511,8 +513,8 @@ namespace PDFWriter
 			CSSStyle localStyle			= new CSSStyle("local", localStyleDef);
 			CSSStyle effectiveStyle		= new CSSStyle(parentStyle);
 			
-			effectiveStyle.Cascade((CSSStyle)_classStyles[(object)className]);
 			effectiveStyle.Cascade((CSSStyle)_elementStyles[(object)elementName]);
+			effectiveStyle.Cascade((CSSStyle)_classStyles[(object)className]);
 			effectiveStyle.Cascade((CSSStyle)_targetStyles[(object)(elementName + "." + className)]);
 			// Parent selector rules are only tried when a parent element is given.
 			if (parentElement.Length > 0)
@@ -524,8 +526,7 @@ namespace PDFWriter
 				}
 				else
 				{
-					// Without a parent class, only "parent element.class" is tried, not "parent
-					// element".
+					effectiveStyle.Cascade((CSSStyle)_targetStyles[(object)(parentElement + " " + elementName)]);
 					effectiveStyle.Cascade((CSSStyle)_targetStyles[(object)(parentElement + " " + elementName + "." + className)]);
 				}
 			}
@@ -544,10 +545,13 @@ namespace PDFWriter
 			System.Drawing.Color returnColor	= System.Drawing.Color.FromName("black");
 			try 
 			{
-				// Expects six hex digits after "#". A shorter value such as "#fff" makes Substring
-				// throw, and the catch turns it into black.
+				// Expects six hex digits after "#"; the three-digit form "#fff" doubles each digit.
 				if (colorVal.StartsWith("#"))
 				{
+					if (colorVal.Length == 4)
+					{
+						colorVal	= "#" + colorVal[1] + colorVal[1] + colorVal[2] + colorVal[2] + colorVal[3] + colorVal[3];
+					}
 					returnColor	= System.Drawing.Color.FromArgb((int)Convert.ToInt16(colorVal.Substring(1,2),16),
 						(int)Convert.ToInt16(colorVal.Substring(3,2),16),
 						(int)Convert.ToInt16(colorVal.Substring(5,2),16));

@@ -91,24 +91,30 @@ namespace PDFWriter.Tests
 		}
 
 		[Fact]
-		public void Cascades_PutClassOverElementForFontsAndElementOverClassForStyles() {
+		public void Cascades_PutClassOverElementAndParentSelectorsOverBoth() {
 			CSSStyleMgr.LoadCSSStyles("ordel { font-size: 8pt; text-align: left } .ordcl { font-size: 9pt; text-align: right } ordel.ordx { font-size: 10pt }"
-				+ " table.ordtb ordel { font-size: 11pt } table.ordtb ordel.ordx { font-size: 12pt } table ordel.ordx { text-align: center }");
+				+ " table.ordtb ordel { font-size: 11pt } table.ordtb ordel.ordx { font-size: 12pt } table ordel.ordx { text-align: center }"
+				+ " table ordel { font-size: 14pt; text-align: justify }");
 			Assert.Equal(8, CSSStyleMgr.GetEffectiveFont("ordel", "", Base, "").Size);
 			Assert.Equal(9, CSSStyleMgr.GetEffectiveFont("ordel", "ordcl", Base, "").Size);
 			Assert.Equal(10, CSSStyleMgr.GetEffectiveFont("ordel", "ordx", Base, "").Size);
 			Assert.Equal(11, CSSStyleMgr.GetEffectiveFont("ordel", "", Base, "table", "ordtb", "").Size);
 			Assert.Equal(12, CSSStyleMgr.GetEffectiveFont("ordel", "ordx", Base, "table", "ordtb", "").Size);
 			Assert.Equal(13, CSSStyleMgr.GetEffectiveFont("ordel", "ordx", Base, "table", "ordtb", "font-size: 13pt").Size);
-			Assert.Equal(Element.ALIGN_LEFT, CSSStyleMgr.GetEffectiveStyle("ordel", "ordcl", "").CSSValue("text-align"));
+			Assert.Equal(14, CSSStyleMgr.GetEffectiveFont("ordel", "", Base, "table", "", "").Size);
+			Assert.Equal(Element.ALIGN_RIGHT, CSSStyleMgr.GetEffectiveStyle("ordel", "ordcl", "").CSSValue("text-align"));
+			Assert.Equal(Element.ALIGN_JUSTIFIED, CSSStyleMgr.GetEffectiveStyle("ordel", "", null, "table", "", "").CSSValue("text-align"));
 			Assert.Equal(Element.ALIGN_CENTER, CSSStyleMgr.GetEffectiveStyle("ordel", "ordx", null, "table", "", "").CSSValue("text-align"));
 			Assert.Equal(Element.ALIGN_RIGHT, CSSStyleMgr.GetEffectiveStyle("ordel", "ordx", null, "table", "", "text-align: right").CSSValue("text-align"));
 		}
 
 		[Fact]
 		public void GetEffectiveFont_ScalesSizesAndCombinesStyleBitsWithTheParent() {
-			CSSStyleMgr.LoadCSSStyles(".fpct { font-size: 150% } .fbold { font-weight: bold } .fital { font-style: italic } .fboth { font-weight: bold; font-style: italic; text-decoration: underline }");
+			CSSStyleMgr.LoadCSSStyles(".fpct { font-size: 150% } .fbold { font-weight: bold } .fital { font-style: italic } .fboth { font-weight: bold; font-style: italic; text-decoration: underline }"
+				+ " .fhalf { font-size: 10.5pt; text-decoration: underline }");
 			Assert.Equal(15, CSSStyleMgr.GetEffectiveFont("p", "fpct", Base, "").Size);
+			Assert.Equal(10.5f, CSSStyleMgr.GetEffectiveFont("p", "fhalf", Base, "").Size);
+			Assert.Equal("Helvetica underlined", Face(CSSStyleMgr.GetEffectiveFont("p", "fhalf", new Font(Font.HELVETICA, 10, Font.UNDERLINE), "")));
 			Assert.Equal("Helvetica-Bold", Face(CSSStyleMgr.GetEffectiveFont("p", "fbold", Base, "")));
 			Assert.Equal("Helvetica-BoldOblique", Face(CSSStyleMgr.GetEffectiveFont("p", "fbold", new Font(Font.HELVETICA, 10, Font.ITALIC), "")));
 			Assert.Equal("Helvetica-Oblique", Face(CSSStyleMgr.GetEffectiveFont("p", "fital", Base, "font-weight: normal")));
@@ -130,12 +136,12 @@ namespace PDFWriter.Tests
 		}
 
 		[Fact]
-		public void GetColorValue_ReadsHexRgbAndNamesElseBlack() {
+		public void GetColorValue_ReadsHexShortHexRgbAndNamesElseBlack() {
 			Assert.Equal("51 102 153", Rgb(CSSStyleMgr.GetColorValue("#336699")));
 			Assert.Equal("1 2 3", Rgb(CSSStyleMgr.GetColorValue("rgb(1, 2, 3)")));
 			Assert.Equal("0 0 128", Rgb(CSSStyleMgr.GetColorValue("navy")));
 			Assert.Equal("0 0 0", Rgb(CSSStyleMgr.GetColorValue("nosuchcolour")));
-			Assert.Equal("0 0 0", Rgb(CSSStyleMgr.GetColorValue("#fff")));
+			Assert.Equal("255 255 255", Rgb(CSSStyleMgr.GetColorValue("#fff")));
 		}
 	}
 
