@@ -1,6 +1,5 @@
 using System;
 using System.Xml;
-using System.Diagnostics;
 using iTextSharp.text;
 
 namespace PDFWriter
@@ -60,7 +59,7 @@ namespace PDFWriter
 				_para.Add(bullets);
 			} catch (Exception e) {
 				Console.WriteLine(e.StackTrace);
-				Debugger.Break();
+				throw;
 			}
 		}		
 	}

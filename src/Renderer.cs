@@ -254,7 +254,7 @@ namespace PDFWriter
                     _para.RemoveAt(i);
                     _indentGroup.RemoveAt(i);
                 }
-                while (true)
+                while (_para.Count > 0)
                 {
                    if (_para[0].ToString() != "\n" && _para[0].ToString().Length != 0)
                        break;
@@ -262,7 +262,7 @@ namespace PDFWriter
                     _indentGroup.RemoveAt(0);
                 }
 
-                if (_para[0].GetType() == typeof(iTextSharp.text.pdf.PdfPTable)) {
+                if (_para.Count > 0 && _para[0].GetType() == typeof(iTextSharp.text.pdf.PdfPTable)) {
                     if (adjustSpacing) {
                         ((PdfPTable)_para[0]).SpacingBefore = 0.0f;
                     }
@@ -311,7 +311,7 @@ namespace PDFWriter
 
                 object pageBreakBefore = effectiveStyle.CSSValue("page-break-before");
                 if (pageBreakBefore != null) {
-                    if ((bool)pageBreakBefore) {
+                    if ((bool)pageBreakBefore && pdf != null) {
                         pdf.NewPage();
                         continue;
                     }
@@ -321,7 +321,7 @@ namespace PDFWriter
                 object keepTogetherVal = effectiveStyle.CSSValue("keep-together");
                 if (keepTogetherVal != null) {
                     if ((bool)keepTogetherVal) {
-                        if ((_pageEvents.PagePosition - 36) < 18
+                        if (_pageEvents != null && (_pageEvents.PagePosition - 36) < 18
                         && (pdf != null)) {
                             pdf.NewPage();
                         }
@@ -379,7 +379,6 @@ namespace PDFWriter
                 if (node.NextSibling != null && _isMainPage && node.Name == "p") {
                     if (node.NextSibling.Name == "#whitespace" 
                         && node.NextSibling.NextSibling == null) {
-                        System.Diagnostics.Debugger.Break();
                         spacingAfter = false;
                     }
                 } else if (node.NextSibling == null && _isMainPage && node.Name == "p") {
@@ -426,6 +425,7 @@ namespace PDFWriter
                         _inPara = true;
                     }
                     _para.Add(hr);
+                    _indentGroup.Add(_indentation);
                     break;
 
                     case "table":
@@ -455,7 +455,7 @@ namespace PDFWriter
                     break;
 
                     case "img":
-                    string src = (node.Attributes == null ? "" : (node.Attributes["src"] == null ? "" : node.Attributes["src"].Value.ToString().ToLower()));
+                    string src = (node.Attributes == null ? "" : (node.Attributes["src"] == null ? "" : node.Attributes["src"].Value.ToString()));
                     string width   = (node.Attributes == null ? "" : (node.Attributes["width"] == null ? "" : node.Attributes["width"].Value.ToString().ToLower()));
                     string height  = (node.Attributes == null ? "" : (node.Attributes["height"] == null ? "" : node.Attributes["height"].Value.ToString().ToLower()));
                     string border  = (node.Attributes == null ? "" : (node.Attributes["border"] == null ? "" : node.Attributes["border"].Value.ToString().ToLower()));
@@ -563,7 +563,7 @@ namespace PDFWriter
                             break;
                             default:
                             if (fontSize.EndsWith("pt")) {
-                                effectiveFont.Size = (float) Convert.ToInt16(fontSize.Substring(0, fontSize.Length - 2));
+                                effectiveFont.Size = Convert.ToSingle(fontSize.Substring(0, fontSize.Length - 2), System.Globalization.CultureInfo.InvariantCulture);
                             }
                             break;
                         }
@@ -598,7 +598,7 @@ namespace PDFWriter
                         if (!node.HasChildNodes) {
                             AddInnerText(node.InnerText, effectiveFont, (inPre ? false : true));
                         } else {
-                            if (node.Name != "a") {
+                            if (node.Name != "a" || node.Attributes["href"] == null) {
                                 Renderer renderer = new Renderer(node, ref _inPara, ref _para, ref _indentGroup, 
                                     _recursionLevel, _indentation, (inPre || _isPre ? true : false), false);
                                 renderer.PageEvent = _pageEvents;
@@ -616,14 +616,14 @@ namespace PDFWriter
                         if (!node.HasChildNodes) {
                             AddInnerText(node.InnerText, effectiveFont, (inPre ? false : true));
                         } else {
-                            if (node.Name != "a") {
+                            if (node.Name != "a" || node.Attributes["href"] == null) {
                                 Renderer renderer = new Renderer(node, ref _inPara, ref _para, ref _indentGroup, 
                                     _recursionLevel, _indentation, (inPre || _isPre ? true : false), false);
                                 renderer.PageEvent = _pageEvents;
                                 renderer.Render(pdf, effectiveFont, effectiveStyle);
                             } else {
                                 _indentGroup.Add(_indentation);
-                                AddAnchor(node.InnerText, parentFont, node.Attributes["href"].Value);
+                                AddAnchor(node.InnerText, effectiveFont, node.Attributes["href"].Value);
                             }
                         }
                     }
@@ -638,6 +638,7 @@ namespace PDFWriter
                     break;
 
                     case "blockquote":
+                    float bqIndentation = _indentation;
                     if (_inPara) {
                         if (!node.HasChildNodes) {
                             AddInnerText(node.InnerText, effectiveFont, true);
@@ -684,7 +685,7 @@ namespace PDFWriter
                     if (_para.Count != _indentGroup.Count) {
                         _indentGroup.Add(_indentation);
                     }
-                    _indentation -= BQ_INDENTATION;
+                    _indentation = bqIndentation;
                     break;
 
                     case "p": case "h1": case "h2": case "h3": case "h4": case "h5": case "pre":
@@ -762,7 +763,7 @@ namespace PDFWriter
 
                 object pageBreakAfter = effectiveStyle.CSSValue("page-break-after");
                 if (pageBreakAfter != null) {
-                    if ((bool)pageBreakAfter) {
+                    if ((bool)pageBreakAfter && pdf != null) {
                         pdf.NewPage();
                     }
                 }

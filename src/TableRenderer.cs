@@ -1,6 +1,5 @@
 using System;
 using System.Xml;
-using System.Diagnostics;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 
@@ -266,7 +265,7 @@ namespace PDFWriter
 				_para.Add(table);
 			} catch (Exception e) {
 				Console.WriteLine(e.StackTrace);
-				Debugger.Break();
+				throw;
 			}
 		}		
 	}

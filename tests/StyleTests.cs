@@ -155,28 +155,52 @@ namespace PDFWriter.Tests
 
 		[Fact]
 		public void FontElement_SetsSizeAndColourOnTheCodeScale() {
-			XmlDocument doc = new XmlDocument();
-			doc.LoadXml("<p><font size=\"-1\" color=\"red\">a</font><font size=\"small\">b</font><font size=\"0\">c</font><font size=\"+1\">d</font><font size=\"14pt\">e</font></p>");
-			Renderer renderer = new Renderer(doc.DocumentElement);
-			renderer.Render(Base, new CSSStyle(null));
-			Assert.Equal("a9 b9 c12 d18 e14", string.Join(" ", renderer.PhraseValue.Chunks.Select(chunk => chunk.Content + chunk.Font.Size)));
+			Renderer renderer = Rendered("<p><font size=\"-1\" color=\"red\">a</font><font size=\"small\">b</font><font size=\"0\">c</font><font size=\"+1\">d</font><font size=\"14pt\">e</font><font size=\"10.5pt\">f</font></p>");
+			Assert.Equal("a9 b9 c12 d18 e14 f10.5", string.Join(" ", renderer.PhraseValue.Chunks.Select(chunk => chunk.Content + chunk.Font.Size)));
 			Assert.Equal("255 0 0", CSSStyleMgrTests.Rgb(renderer.PhraseValue.Chunks[0].Font.Color));
 		}
 
 		[Fact]
-		public void TableParse_TakesWidthsFromColgroupOrFirstRowAndSharesTheRest() {
-			Assert.Equal(new[] { 30f, 70f }, ColumnWidths("<colgroup><col width=\"30%\"/><col/></colgroup><tr><td>a</td><td>b</td></tr>"));
-			Assert.Equal(new[] { 30f, 20f, 25f, 25f }, ColumnWidths("<tr><td width=\"30%\">a</td><td width=\"20\">b</td><td/><td/></tr><tr><td/><td/><td/><td/></tr>"));
+		public void Anchors_LinkInTheirOwnStyleAndNamedOnesRenderAsText() {
+			Renderer renderer = Rendered("<div><a href=\"x.html\" style=\"font-size: 14pt\">Go</a><a name=\"top\">Top</a></div>");
+			Assert.Equal("Go14 Top10", string.Join(" ", renderer.PhraseValue.Chunks.Select(chunk => chunk.Content + chunk.Font.Size)));
 		}
 
-		private static float[] ColumnWidths(string rows) {
+		[Fact]
+		public void HeaderAndCellContent_IgnorePageBreaksAndKeepTogetherWithNoDocument() {
+			Assert.Equal("Kept", Rendered("<div><p style=\"keep-together: always\">Kept</p></div>").PhraseValue.Content.Trim());
+			Assert.Equal("Broken", Rendered("<div><p style=\"page-break-before: always; page-break-after: always\">Broken</p></div>").PhraseValue.Content.Trim());
+		}
+
+		[Fact]
+		public void TableRender_KeepsCellsWithALoneBreakOrARuleBeforeANestedTable() {
+			PdfPRow row = RenderedTable("<tr><td><br/></td><td><hr/><table><tr><td>in</td></tr></table></td></tr>").Rows[0];
+			Assert.Equal("", row.GetCells()[0].Phrase.Content);
+			Assert.Equal(2, row.GetCells()[1].Table.Rows.Count);
+		}
+
+		private static Renderer Rendered(string content) {
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(content);
+			Renderer renderer = new Renderer(doc.DocumentElement);
+			renderer.Render(Base, new CSSStyle(null));
+			return renderer;
+		}
+
+		[Fact]
+		public void TableParse_TakesWidthsFromColgroupOrFirstRowAndSharesTheRest() {
+			Assert.Equal(new[] { 30f, 70f }, RenderedTable("<colgroup><col width=\"30%\"/><col/></colgroup><tr><td>a</td><td>b</td></tr>").RelativeWidths);
+			Assert.Equal(new[] { 30f, 20f, 25f, 25f }, RenderedTable("<tr><td width=\"30%\">a</td><td width=\"20\">b</td><td/><td/></tr><tr><td/><td/><td/><td/></tr>").RelativeWidths);
+		}
+
+		private static PdfPTable RenderedTable(string rows) {
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml("<table>" + rows + "</table>");
 			TableRenderer table = new TableRenderer(doc.DocumentElement, false);
 			table.Parse("");
 			Paragraph para = new Paragraph();
 			table.Render(para, Base, new CSSStyle(null));
-			return ((PdfPTable)para[0]).RelativeWidths;
+			return (PdfPTable)para[0];
 		}
 	}
 }
