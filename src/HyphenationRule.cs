@@ -65,16 +65,17 @@ namespace PDFWriter
 					j = wordSegEndPos;
 					wordSegEndPos--;
 				}
-				if (j > lastSplitChar && lastSplitChar > 0) {
+				if (lastSplitChar > wordSegEndPos && lastSplitChar > 0) {
 					j = lastSplitChar;
 				}
 			}
 
 			
 			post = word.Substring(j);
-			// A split character or the full word needs no hyphen appended.
+			// A split character stays on this line and, like the full word, needs no hyphen.
 			if (j == lastSplitChar) {
-				return word.Substring(0, j);
+				post = word.Substring(j + 1);
+				return word.Substring(0, j + 1);
 			}
 			if (j == len) {
 				return word.Substring(0, j);

@@ -19,8 +19,8 @@ namespace PDFWriter.Tests
 			HyphenationRule rule = new HyphenationRule();
 			Assert.Equal("GetValue-", Pre(rule, "GetValueFromTable", "GetValueFr"));
 			Assert.Equal("FromTable", rule.HyphenatedWordPost);
-			Assert.Equal("order", Pre(rule, "order.lineitem", "order.lin"));
-			Assert.Equal(".lineitem", rule.HyphenatedWordPost);
+			Assert.Equal("order.", Pre(rule, "order.lineitem", "order.lin"));
+			Assert.Equal("lineitem", rule.HyphenatedWordPost);
 			Assert.Equal("abcde-", Pre(rule, "abcdefghij", "abcde"));
 			Assert.Equal("fghij", rule.HyphenatedWordPost);
 			Assert.Equal("", rule.GetHyphenatedWordPre("abcdefghij", Helvetica, 10, 1));
