@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 
@@ -20,7 +21,7 @@ namespace PDFWriter
 		private static extern bool TidyFile(string szInputFile, string szOuputFile);
 
 		[DllImport("TidyCHM", SetLastError=true)] 
-		private static extern bool LastErrorText(ref string szError, long length);
+		private static extern bool LastErrorText(StringBuilder szError, long length);
 
 		/// <summary>
 		/// args[0] is the contents file path with backslashes, args[1] the output PDF, and the
@@ -73,7 +74,9 @@ namespace PDFWriter
 				// Add footer.
 				XmlNode newPage = docSrc.DocumentElement.SelectSingleNode("//toc/chapter/content/Entry[1][@FixedContent='False']");
 				if (newPage != null) {
-					TidyFile(_sourcePath + newPage.Attributes["IndexKey"].Value + ".html", _sourcePath + "output.tmp");
+					if (!TidyFile(_sourcePath + newPage.Attributes["IndexKey"].Value + ".html", _sourcePath + "output.tmp")) {
+						File.Delete(_sourcePath + "output.tmp");
+					}
 					htmlDoc.Load(_sourcePath + "output.tmp");
 					
 					body = htmlDoc.DocumentElement.LastChild;
@@ -114,6 +117,9 @@ namespace PDFWriter
 			} catch (System.IO.IOException ioe) {
 				Console.WriteLine(ioe.Message);
 				success = 1;
+			} catch (XmlException xe) {
+				Console.WriteLine(xe.Message);
+				success = 1;
 			}
 			// Only an open document is closed; if nothing was rendered the output file stays
 			// empty.
@@ -129,8 +135,8 @@ namespace PDFWriter
 
 		/// <summary>
 		/// contentLeads decides whether a chapter's own entries come before or after its PDF
-		/// subchapters. Subchapters marked not for PDF are gathered, at any depth, under one extra
-		/// bookmark titled with the categorization.
+		/// subchapters. Its own subchapters marked not for PDF are gathered under one extra bookmark
+		/// titled with the categorization.
 		/// </summary>
 		internal static void ProcessContent(ref Document document, ref int pageNumber, string chapterTitle, XmlNode chapterNode, ref PdfOutline toc, ref PdfWriter writer, bool contentLeads, bool processNonPDFSubChapters) {
 			if (contentLeads) {
@@ -143,7 +149,7 @@ namespace PDFWriter
 			}
 
 			if (processNonPDFSubChapters){
-				XmlNodeList subchapters = chapterNode.SelectNodes(".//chapter[@PDF='no' or @PDF='False']");
+				XmlNodeList subchapters = chapterNode.SelectNodes("./chapter[@PDF='no' or @PDF='False']");
 				if (subchapters.Count > 0) {
 					PdfOutline _outline = new PdfOutline(toc, (PdfDestination)null, _PDFCategorization, false);
 
@@ -211,19 +217,23 @@ namespace PDFWriter
 				try {
 					Console.WriteLine("Cleansing the HTML of file [" + fileName + "]");
 					htmlDoc.PreserveWhitespace = true;
-					TidyFile(_sourcePath + fileName, _sourcePath + "output.tmp");
+					// A page Tidy can't read leaves no output.tmp, so no earlier page is read in its
+					// place.
+					if (!TidyFile(_sourcePath + fileName, _sourcePath + "output.tmp")) {
+						File.Delete(_sourcePath + "output.tmp");
+					}
 					
-					string tidyError = string.Empty;
-					// Tidy errors are only printed; conversion goes on with whatever output.tmp
-					// holds.
-					LastErrorText(ref tidyError, 65536);
+					StringBuilder tidyError = new StringBuilder(65536);
+					// Tidy's warnings and errors are only printed; conversion goes on with output.tmp.
+					LastErrorText(tidyError, tidyError.Capacity);
 					if (tidyError.Length > 0) {
 						Console.WriteLine(tidyError);
 					}
 
 					htmlDoc.Load(_sourcePath + "output.tmp");
-				} catch (XmlException xe) {
-					Console.WriteLine(xe.Message);
+				} catch (XmlException) {
+					// A page that is not well-formed XML ends the run; Main prints why.
+					throw;
 				}
 				Console.WriteLine("Adding content to PDF for file [" + fileName + "]");
 				body = htmlDoc.DocumentElement.LastChild;

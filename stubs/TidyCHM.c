@@ -3,8 +3,6 @@
  * can't be had here. It exports the same two functions on Debian's libtidy, and the project's
  * build compiles it into libTidyCHM.so beside the program.
  */
-#include <stdio.h>
-#include <stdlib.h>
 #include <string.h>
 #include <tidy/tidy.h>
 #include <tidy/tidybuffio.h>
@@ -15,8 +13,7 @@ static TidyBuffer errors;
 /*
  * Parses and repairs the HTML page input and writes it to output as well-formed XML with no
  * DOCTYPE or XHTML namespace, numeric entities, CRLF line ends and no wrapping. Returns 1 on
- * success, 0 when the page can't be read or written; output is then removed so no earlier page
- * is read in its place.
+ * success, 0 when the page can't be read or written.
  */
 int TidyFile(const char *input, const char *output)
 {
@@ -52,29 +49,21 @@ int TidyFile(const char *input, const char *output)
 		}
 		rc = tidySaveFile(doc, output);
 	}
-	if (rc < 0) {
-		remove(output);
-	}
 	tidyRelease(doc);
 	return rc >= 0;
 }
 
 /*
- * Hands back in *text at most length characters of the last call's warnings and errors, empty
- * when there were none, in a string allocated with malloc for the caller to free.
+ * Writes the last call's warnings and errors, empty when there were none, into the caller's
+ * buffer of length characters, cut to fit with its terminating NUL.
  */
-int LastErrorText(char **text, long length)
+int LastErrorText(char *text, long length)
 {
-	size_t n = (errors.size < (size_t)length ? errors.size : (size_t)length);
-	char *copy = malloc(n + 1);
+	size_t n = (errors.size < (size_t)length ? errors.size : (size_t)length - 1);
 
-	if (copy == NULL) {
-		return 0;
-	}
 	if (n > 0) {
-		memcpy(copy, errors.bp, n);
+		memcpy(text, errors.bp, n);
 	}
-	copy[n] = '\0';
-	*text = copy;
+	text[n] = '\0';
 	return 1;
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Xml;
 using iTextSharp.text.pdf;
 using Xunit;
 using Bookmark = System.util.INullValueDictionary<string, object>;
@@ -82,6 +83,17 @@ namespace PDFWriter.Tests
 			Bookmark group = Flatten(bookmarks).Single(b => (string)b["Title"] == "Other objects");
 			Assert.Equal(PageShowing("Drafts"), PageOf(group));
 			Assert.Equal(PageShowing("Customers"), PageOf(Flatten(bookmarks).Single(b => (string)b["Title"] == "Customers")));
+
+			// A not-for-PDF chapter two levels down is gathered once, by its own parent.
+			string folder = ProgramRun.CopyExample();
+			XmlDocument contents = new XmlDocument();
+			contents.Load(Path.Combine(folder, "contents.xml"));
+			contents.SelectSingleNode("//chapter[@name='Tables']").AppendChild(contents.SelectSingleNode("//chapter[@name='Drafts']"));
+			contents.Save(Path.Combine(folder, "contents.xml"));
+			File.Move(Path.Combine(folder, "guide__drafts_at.html"), Path.Combine(folder, "guide__tables__drafts_at.html"));
+			ProgramRun.Run(folder, out _, "contents.xml", "out.pdf");
+			Assert.Equal("User guide [Overview, Lists and links, Tables [Customers, Other objects [Drafts]]], Reference [Page breaks]",
+				Tree(SimpleBookmark.GetBookmark(new PdfReader(Path.Combine(folder, "out.pdf")))));
 		}
 
 		[Fact]
@@ -159,6 +171,12 @@ namespace PDFWriter.Tests
 			Assert.Equal(1, exitCode);
 			Assert.Contains("lists.html\" is not a file", output);
 			Assert.Contains("Could not find file", output);
+
+			// A page whose cleaned HTML is not well-formed XML stops the run in the same way.
+			File.WriteAllText(Path.Combine(folder, "lists.html"), "<html><body><div id=\"divBanner\">Lists</div><div id=\"divContent\"><p v:shapes=\"s1\">Text</p></div></body></html>");
+			output = ProgramRun.Run(folder, out exitCode, "contents.xml", "out.pdf");
+			Assert.Equal(1, exitCode);
+			Assert.Contains("'v' is an undeclared prefix", output);
 		}
 	}
 }
