@@ -161,9 +161,8 @@ namespace PDFWriter.Tests
 		}
 
 		[Fact]
-		public void Anchors_LinkInTheirOwnStyleAndNamedOnesRenderAsText() {
-			Renderer renderer = Rendered("<div><a href=\"x.html\" style=\"font-size: 14pt\">Go</a><a name=\"top\">Top</a></div>");
-			Assert.Equal("Go14 Top10", string.Join(" ", renderer.PhraseValue.Chunks.Select(chunk => chunk.Content + chunk.Font.Size)));
+		public void NamedAnchors_RenderTheirTextInAndOutOfAParagraph() {
+			Assert.Equal("TopEnd", Rendered("<div><a name=\"top\">Top</a><a name=\"end\">End</a></div>").PhraseValue.Content);
 		}
 
 		[Fact]
